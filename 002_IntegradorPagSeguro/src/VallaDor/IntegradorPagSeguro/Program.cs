@@ -119,7 +119,7 @@ namespace IntegradorPagSeguro
 
                 // Convert strings to ASCII bytes
                 byte[] byteportstring = Encoding.ASCII.GetBytes(portaStr);
-                byte[] bytereference = Encoding.ASCII.GetBytes("CalriTix");
+                byte[] bytereference = Encoding.ASCII.GetBytes("CalriTix\0"); // terminada em nulo: a DLL lê até o \0
 
                 byte[] byteprgname = Encoding.ASCII.GetBytes("CalriTix Integrador");
                 byte[] bytevrs = Encoding.ASCII.GetBytes("1.0.0");
@@ -159,12 +159,12 @@ namespace IntegradorPagSeguro
                     if (tipoPagamento == 1)
                     {
                         // Débito
-                        ret = SimplePaymentTransaction(1, 1, 1, byteTotalAmount, bytereference, rstPtr);
+                        ret = SimplePaymentTransaction(2, 1, 1, byteTotalAmount, bytereference, rstPtr);
                     }
                     else if (tipoPagamento == 2)
                     {
                         // Crédito
-                        ret = SimplePaymentTransaction(2, 1, 1, byteTotalAmount, bytereference, rstPtr);
+                        ret = SimplePaymentTransaction(1, 1, 1, byteTotalAmount, bytereference, rstPtr);
                     }
                     else
                     {
