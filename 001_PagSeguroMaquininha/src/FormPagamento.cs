@@ -33,6 +33,7 @@ namespace PagSeguroMaquininha
         private Timer _timerAnimacao;
         private CancellationTokenSource _ctsTransacao;
         private bool _transacaoFinalizada = false;
+        private bool _pagamentoEmCurso = false; // a maquininha está com a venda: só o retorno dela encerra a tela
         private string _portaAtiva = "";
         private Timer _timerTimeoutGlobal;
         private string _mensagemErroDetail = "";
@@ -98,7 +99,7 @@ namespace PagSeguroMaquininha
                 SalvarRetornoFinal("ERRO", "Transação cancelada por inatividade. Excedeu o tempo limite de 2 minutos.", -1099);
                 _ctsTransacao?.Cancel();
                 try { PlugPagWrapper.UnloadDriverConnection(); } catch { }
-                Close();
+                if (!_pagamentoEmCurso) Close();
             };
             _timerTimeoutGlobal.Start();
         }
@@ -309,6 +310,7 @@ namespace PagSeguroMaquininha
 
                 int modalidade = _parcelas > 1 ? 2 : 1;
 
+                _pagamentoEmCurso = true;
                 return PlugPagWrapper.SimplePaymentTransaction(
                     (int)_metodo,
                     modalidade,
@@ -321,11 +323,13 @@ namespace PagSeguroMaquininha
             this.Invoke((MethodInvoker)(() =>
             {
                 _timerTimeoutGlobal?.Stop();
+                _pagamentoEmCurso = false;
                 if (ret == 0)
                 {
                     UpdateEstado(EstadoApp.Aprovado, "Transação Aprovada!");
                     lblSubStatus.Text = "Código Autorização (NSU): " + _resultadoTransacao.hostNsu + "\nBandeira: " + _resultadoTransacao.cardBrand;
                     
+                    _transacaoFinalizada = false; // aprovada na maquininha: vale mesmo após cancelamento ou timeout
                     SalvarRetornoFinal("APROVADO", "Transação realizada com sucesso.", 0);
 
                     Close();
@@ -458,7 +462,7 @@ namespace PagSeguroMaquininha
                 try { PlugPagWrapper.UnloadDriverConnection(); } catch { }
             });
             SalvarRetornoFinal("CANCELADO", "Venda cancelada pelo operador.", 0);
-            this.Close();
+            if (!_pagamentoEmCurso) this.Close();
         }
 
         private void BtnTentarNovamente_Click(object sender, EventArgs e)

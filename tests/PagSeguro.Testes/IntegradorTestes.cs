@@ -32,6 +32,9 @@ namespace PagSeguro.Testes
             Assert.Equal("COM7", File.ReadAllText(Path.Combine(pastaTrabalho, "PORTA_COM_BT.txt")));
             Assert.Contains("Resposta da Máquina: 0", Log);
             Assert.Contains("Mensagem Trs: TRANSACAO APROVADA", Log);
+            // porta de 8 caracteres: sem o nulo final a DLL lia além do nome
+            Rodar("[PAGSEGURO]\nstatus=2\nPorta=" + @"\\.\COM7" + "\nTipoPgto=1\nTotal=1050\n", @"PPPAGSEGURO_PORTA=\\.\COM7", Cartao);
+            Assert.Contains("status=1", IniGravado());
         }
 
         [Fact]

@@ -117,18 +117,18 @@ namespace IntegradorPagSeguro
                 IntPtr rstPtr = Marshal.AllocHGlobal(structSize);
                 Marshal.StructureToPtr(transactionResult, rstPtr, false);
 
-                // Convert strings to ASCII bytes
-                byte[] byteportstring = Encoding.ASCII.GetBytes(portaStr);
-                byte[] bytereference = Encoding.ASCII.GetBytes("CalriTix\0"); // terminada em nulo: a DLL lê até o \0
+                // Convert strings to ASCII bytes, terminadas em nulo: a DLL lê até o \0
+                byte[] byteportstring = Encoding.ASCII.GetBytes(portaStr + "\0");
+                byte[] bytereference = Encoding.ASCII.GetBytes("CalriTix\0");
 
-                byte[] byteprgname = Encoding.ASCII.GetBytes("CalriTix Integrador");
-                byte[] bytevrs = Encoding.ASCII.GetBytes("1.0.0");
+                byte[] byteprgname = Encoding.ASCII.GetBytes("CalriTix Integrador\0");
+                byte[] bytevrs = Encoding.ASCII.GetBytes("1.0.0\0");
                 
                 Log("Chamando SetVersionName...");
                 SetVersionName(byteprgname, bytevrs);
 
-                // Converter o amount {000000000001}
-                byte[] byteTotalAmount = new byte[12];
+                // Converter o amount {000000000001}, mais o nulo final
+                byte[] byteTotalAmount = new byte[13];
                 unsafe
                 {
                     fixed (byte* ptr = byteTotalAmount)
