@@ -36,7 +36,7 @@ namespace PagSeguroMaquininha
             int parcelas = 1;
             string referenciaVenda = "";
             string caminhoRetorno = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "retorno.json");
-            string portaCompilada = ""; // Porta COM enviada pelo navegador
+            string portaLinhaComando = ""; // Porta COM enviada pelo navegador
 
             try
             {
@@ -70,7 +70,7 @@ namespace PagSeguroMaquininha
                     }
                     else if ((arg == "--porta" || arg == "-po" || arg == "--port") && i + 1 < args.Length)
                     {
-                        portaCompilada = args[++i].ToUpper().Trim();
+                        portaLinhaComando = args[++i].ToUpper().Trim();
                     }
                     else
                     {
@@ -126,7 +126,7 @@ namespace PagSeguroMaquininha
             }
 
             // Inicia a interface de processamento com os parâmetros recebidos
-            Application.Run(new FormPagamento(valorVenda, metodoPagamento, parcelas, referenciaVenda, caminhoRetorno, portaCompilada));
+            Application.Run(new FormPagamento(valorVenda, metodoPagamento, parcelas, referenciaVenda, caminhoRetorno, portaLinhaComando));
         }
 
         private static void CriarRetornoInicial(string caminho, double valorVenda)
