@@ -184,7 +184,7 @@ namespace PagSeguroMaquininha
 
             List<string> portasTestadas = new List<string>();
 
-            // E. Prioridade: Argumento -port da linha de comando
+            // Prioridade: Argumento -port da linha de comando
             if (!string.IsNullOrEmpty(_portaLinhaComando))
             {
                 this.Invoke((MethodInvoker)(() => {
@@ -201,7 +201,7 @@ namespace PagSeguroMaquininha
                 portasTestadas.Add(_portaLinhaComando);
             }
 
-            // F. Segundo: Tentar porta do config.json (cache)
+            // Segundo: Tentar porta do config.json (cache)
             if (!string.IsNullOrEmpty(portaCacheada) && !portasTestadas.Contains(portaCacheada))
             {
                 this.Invoke((MethodInvoker)(() => {
@@ -217,13 +217,13 @@ namespace PagSeguroMaquininha
                 portasTestadas.Add(portaCacheada);
             }
 
-            // G. Terceiro: Varredura completa COM2 até COM15
+            // Terceiro: Varredura completa COM2 até COM15
             this.Invoke((MethodInvoker)(() =>
             {
                 lblStatus.Text = "Iniciando varredura em portas COM...";
             }));
 
-            List<String> portasParaTestar = new List<string>();
+            List<string> portasParaTestar = new List<string>();
             for (int i = 2; i <= 15; i++)
             {
                 portasParaTestar.Add("COM" + i.ToString());
@@ -308,7 +308,7 @@ namespace PagSeguroMaquininha
                 // Delay de estabilização do barramento Bluetooth RFCOMM
                 Thread.Sleep(3000);
 
-                int modalidade = _parcelas > 1 ? 2 : 1;
+                int modalidade = (int)(_parcelas > 1 ? TipoParcelamento.ParceladoVendedor : TipoParcelamento.AVista);
 
                 _pagamentoEmCurso = true;
                 return PlugPagWrapper.SimplePaymentTransaction(
@@ -337,9 +337,9 @@ namespace PagSeguroMaquininha
                 else
                 {
                     string msg = PlugPagWrapper.ObterMensagemErro(ret, _resultadoTransacao.message);
-                    bool isRetentavel = (ret == -1001 ||
-                                         ret == -1003 ||
-                                         ret == -1004 ||
+                    bool isRetentavel = (ret == PlugPagWrapper.PPPS_BUFF_SIZE ||
+                                         ret == PlugPagWrapper.PPPS_POS_NOT_READY ||
+                                         ret == PlugPagWrapper.PPPS_TRANS_DENIED ||
                                          ret == -2004);
 
                     if (isRetentavel)
@@ -347,7 +347,7 @@ namespace PagSeguroMaquininha
                         UpdateEstado(EstadoApp.Erro, "Erro Técnico na Conexão");
                         SalvarRetornoFinal("ERRO", msg, ret);
                         // Fechar automaticamente em caso de erro técnico (após 3s)
-                        System.Windows.Forms.Timer timerErro = new System.Windows.Forms.Timer();
+                        Timer timerErro = new Timer();
                         timerErro.Interval = 3000;
                         timerErro.Tick += (s, ev) => {
                             timerErro.Stop();

@@ -103,7 +103,7 @@ namespace PagSeguroMaquininha
             if (valorVenda < 1.00)
             {
                 string msgVal = "O valor da venda não pode ser menor que R$ 1,00.";
-                EncerrarComErro(caminhoRetorno, msgVal, -1006, valorVenda);
+                EncerrarComErro(caminhoRetorno, msgVal, PlugPagWrapper.PPPS_INV_AMOUNT_PARAM, valorVenda);
                 return;
             }
 
