@@ -73,7 +73,7 @@ namespace IntegradorPagSeguro
 
                 if (string.IsNullOrEmpty(porta) || string.IsNullOrEmpty(tipoPgtoStr) || string.IsNullOrEmpty(totalStr))
                 {
-                    Log($"ERRO: Campos obrigatórios em branco no INI.");
+                    Log("ERRO: Campos obrigatórios em branco no INI.");
                     SetIniStatus("0"); // Erro ou Cancelamento por config ruim
                     return;
                 }
@@ -207,7 +207,7 @@ namespace IntegradorPagSeguro
             string str = string.Format("{0:000000000000}", vl);
             for (int i = 0; i < 12; i++)
             {
-                buff[i] = (byte)Convert.ToInt16(str[i]);
+                buff[i] = (byte)str[i];
             }
         }
 
